@@ -20,9 +20,9 @@ namespace LanriNia.Helpers
         }
 
         /// <summary>
-        /// The looked-up value is discarded.
+        /// Returns the cached value, or null on a miss.
         /// </summary>
-        public static void GetValue(string key)
+        public static object GetValue(string key)
         {
             if (!IsInitialized)
             {
@@ -30,7 +30,7 @@ namespace LanriNia.Helpers
             }
             else
             {
-                CacheService.GetValue(key);
+                return CacheService.GetValue(key);
             }
 
         }

@@ -1,6 +1,6 @@
 using LanriNia.Models.Helpers.NumberSeriesHelper;
 using System.Data;
-using static LanriNia.Models.Helpers.NumberSeriesHelper.Enums;
+using LanriNia.Models.Helpers.NumberSeriesHelper.Enums;
 
 namespace LanriNia.Helpers
 {
