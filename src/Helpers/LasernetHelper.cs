@@ -297,11 +297,6 @@ public static class LasernetHelper
                     string[] sectionIdentifiers = sectionGroup.Key.Split('/');
                     
                     LasernetTranslatedSection? sectionToMap = topLevelSections.FirstOrDefault(x => x.SectionName == sectionIdentifiers[0]);
-                    
-                    // If a top-level section already exists and the path has one segment, this
-                    // fresh object is used instead. Those fields are added to an object that is
-                    // never attached.
-                    LasernetTranslatedSection currentSectionToMap = new LasernetTranslatedSection();                    
 
                     if (sectionToMap == null)
                     {
@@ -310,8 +305,11 @@ public static class LasernetHelper
                         sectionToMap.SectionName = sectionIdentifiers[0];
                         
                         topLevelSections.Add(sectionToMap);
-                        currentSectionToMap = sectionToMap;
                     }
+
+                    // The fields go to the top-level section, whether it was made here or earlier
+                    // by a nested path, unless the path names a nested section.
+                    LasernetTranslatedSection currentSectionToMap = sectionToMap;
 
                     if (sectionIdentifiers.Length > 1)
                     {

@@ -90,7 +90,7 @@ public class SqlServerTests
         Assert.Equal("a", datahub.ExecuteScalar("SELECT [Name] FROM [Test].[dbo].[Conn] WHERE [Id] = 1"));
 
         var failed = await datahub.GetDataTableAsync("SELECT * FROM [Test].[dbo].[Missing]", new List<SqlParameter> { new("@x", 1) });
-        Assert.Equal(0, failed.Columns.Count);
+        Assert.Empty(failed.Columns);
         Assert.Contains(logs.Messages, m => m.StartsWith("SqlException executing query: SELECT * FROM [Test].[dbo].[Missing]"));
         Assert.Contains(logs.Messages, m => m.StartsWith("SQL Parameter: @x = 1"));
         Assert.Equal(0, datahub.ExecuteNonQuery("UPDATE [Test].[dbo].[Missing] SET [Id] = 1"));
