@@ -18,7 +18,37 @@ wait_port() { # port name
     exit 1
 }
 
+# Debian's servers, installed where missing.
+need=()
+command -v pg_ctlcluster > /dev/null || need+=(postgresql)
+[ -x /usr/sbin/mariadbd ] || need+=(mariadb-server)
+command -v rabbitmq-server > /dev/null || need+=(rabbitmq-server)
+/usr/bin/python3 -c 'import pyftpdlib' 2> /dev/null || need+=(python3-pyftpdlib)
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" > "$run/apt.log"
+fi
+
 dotnet build LanriNia.sln -nologo -v q
+
+# PostgreSQL: Debian's cluster on loopback, with the user and database lanrinia.
+read -r pg_version pg_cluster _ < <(pg_lsclusters -h | head -n 1)
+pg_ctlcluster "$pg_version" "$pg_cluster" status > /dev/null || pg_ctlcluster "$pg_version" "$pg_cluster" start
+(cd /tmp && su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
+SELECT 'CREATE ROLE lanrinia LOGIN SUPERUSER PASSWORD ''lanrinia''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'lanrinia')\gexec
+SELECT 'CREATE DATABASE lanrinia OWNER lanrinia' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'lanrinia')\gexec
+SQL
+)
+postgres="Host=127.0.0.1;Port=5432;Database=lanrinia;Username=lanrinia;Password=lanrinia"
+
+# MariaDB: Debian's server on loopback, with the user and database lanrinia.
+service mariadb status > /dev/null || service mariadb start > /dev/null
+mariadb -e "CREATE DATABASE IF NOT EXISTS lanrinia;
+    CREATE USER IF NOT EXISTS 'lanrinia'@'localhost' IDENTIFIED BY 'lanrinia';
+    CREATE USER IF NOT EXISTS 'lanrinia'@'127.0.0.1' IDENTIFIED BY 'lanrinia';
+    GRANT ALL ON lanrinia.* TO 'lanrinia'@'localhost';
+    GRANT ALL ON lanrinia.* TO 'lanrinia'@'127.0.0.1';"
+mysql="Server=127.0.0.1;Port=3306;Database=lanrinia;Uid=lanrinia;Pwd=lanrinia;SslMode=Disabled"
 
 # SQL Server: the stand-in in stubs/SqlServer, with the library's schema.
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --db "$run/sqlserver.db" --port 14330 \
@@ -29,4 +59,5 @@ mssql="Server=127.0.0.1,14330;Database=Datahub;User Id=sa;Password=stand-in;Encr
 
 env "Datahub-Master-ConnectionString=$mssql" "C5-ConnectionString=$mssql" "Apport-ConnectionString=$mssql" \
     "Autostore-ConnectionString=$mssql" "Autostore-EWCS-ConnectionString=$mssql" "AGR-ConnectionString=$mssql" \
+    "WebAPI-DB-ConnectionString=$postgres" "MartenDB-ConnectionString=$postgres" "VXMYSQL01-MYSQL-DBWriter=$mysql" \
     dotnet test tests/LanriNia.Tests --no-build -nologo
