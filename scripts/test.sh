@@ -50,6 +50,10 @@ mariadb -e "CREATE DATABASE IF NOT EXISTS lanrinia;
     GRANT ALL ON lanrinia.* TO 'lanrinia'@'127.0.0.1';"
 mysql="Server=127.0.0.1;Port=3306;Database=lanrinia;Uid=lanrinia;Pwd=lanrinia;SslMode=Disabled"
 
+# RabbitMQ: Debian's broker on loopback (user guest).
+rabbitmqctl -q status > /dev/null 2>&1 || rabbitmq-server -detached
+rabbitmqctl -q await_startup > /dev/null
+
 # SQL Server: the stand-in in stubs/SqlServer, with the library's schema.
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --db "$run/sqlserver.db" --port 14330 \
     --init src/Sql/datahub-schema.sql > "$run/sqlserver.log" 2>&1 &

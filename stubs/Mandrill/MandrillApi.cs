@@ -22,7 +22,10 @@ namespace Mandrill
             Directory.CreateDirectory(outbox);
             var text = $"From: {message.FromEmail}\nTo: {string.Join(", ", message.To.Select(r => r.Email))}\n" +
                        $"Subject: {message.Subject}\n\n{message.Html}\n";
-            await File.WriteAllTextAsync(Path.Combine(outbox, $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.eml"), text);
+            // Written under a temporary name first, so a reader of the outbox sees only whole messages.
+            var path = Path.Combine(outbox, $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.eml");
+            await File.WriteAllTextAsync(path + ".tmp", text);
+            File.Move(path + ".tmp", path);
         }
     }
 }

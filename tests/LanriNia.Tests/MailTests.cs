@@ -15,9 +15,9 @@ public class MailTests
             TestSetup.WithEnvironment("Mandrill-ApiKey", "test-key", () => MailManager.GetMailApi());
             MailManager.SendMail(new List<string> { "a@shop.example", "b@shop.example", "a@shop.example" }, "Invoice 7", "<p>Hi</p>");
             var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (Directory.GetFiles(outbox).Length == 0 && DateTime.UtcNow < deadline) await Task.Delay(50);
+            while (Directory.GetFiles(outbox, "*.eml").Length == 0 && DateTime.UtcNow < deadline) await Task.Delay(50);
 
-            var text = await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(outbox)));
+            var text = await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(outbox, "*.eml")));
             Assert.Contains("From: noreply@shop.example", text);
             Assert.Contains("To: a@shop.example, b@shop.example\n", text);
             Assert.Contains("Subject: Invoice 7", text);
