@@ -54,6 +54,12 @@ mysql="Server=127.0.0.1;Port=3306;Database=lanrinia;Uid=lanrinia;Pwd=lanrinia;Ss
 rabbitmqctl -q status > /dev/null 2>&1 || rabbitmq-server -detached
 rabbitmqctl -q await_startup > /dev/null
 
+# FTP: Debian's pyftpdlib on loopback, user lanrinia with a writable folder.
+mkdir -p "$run/ftp"
+/usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -u lanrinia -P lanrinia -w -d "$run/ftp" > "$run/ftp.log" 2>&1 &
+pids+=($!)
+wait_port 2121 "FTP server"
+
 # SQL Server: the stand-in in stubs/SqlServer, with the library's schema.
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --db "$run/sqlserver.db" --port 14330 \
     --init src/Sql/datahub-schema.sql > "$run/sqlserver.log" 2>&1 &
