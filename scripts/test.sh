@@ -60,6 +60,15 @@ mkdir -p "$run/ftp"
 pids+=($!)
 wait_port 2121 "FTP server"
 
+# S3: moto_server on loopback (the machine image's Python), with the two buckets BucketHelper names.
+python3 -c 'import flask_cors' 2> /dev/null || pip install -q --retries 0 flask-cors > "$run/pip.log" 2>&1
+moto_server -H 127.0.0.1 -p 5000 > "$run/moto.log" 2>&1 &
+pids+=($!)
+wait_port 5000 "moto S3 server"
+for bucket in belratia-cdn1 belratia-images; do
+    curl -sf -X PUT "http://127.0.0.1:5000/$bucket" > /dev/null
+done
+
 # SQL Server: the stand-in in stubs/SqlServer, with the library's schema.
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --db "$run/sqlserver.db" --port 14330 \
     --init src/Sql/datahub-schema.sql > "$run/sqlserver.log" 2>&1 &
@@ -69,5 +78,6 @@ mssql="Server=127.0.0.1,14330;Database=Datahub;User Id=sa;Password=stand-in;Encr
 
 env "Datahub-Master-ConnectionString=$mssql" "C5-ConnectionString=$mssql" "Apport-ConnectionString=$mssql" \
     "Autostore-ConnectionString=$mssql" "Autostore-EWCS-ConnectionString=$mssql" "AGR-ConnectionString=$mssql" \
+    "DigitalOcean-Spaces-ServiceUrl=http://127.0.0.1:5000" "DigitalOcean-Spaces-AccessKey=test" "DigitalOcean-Spaces-SecretKey=test" \
     "WebAPI-DB-ConnectionString=$postgres" "MartenDB-ConnectionString=$postgres" "VXMYSQL01-MYSQL-DBWriter=$mysql" \
     dotnet test tests/LanriNia.Tests --no-build -nologo

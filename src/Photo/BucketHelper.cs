@@ -16,6 +16,10 @@ namespace Photo
         /// </summary>
         private string AccessKey = SecretsConnector.GetSecretValue("DigitalOcean-Spaces-AccessKey");
         private string SecretKey = SecretsConnector.GetSecretValue("DigitalOcean-Spaces-SecretKey");
+        /// <summary>
+        /// When set, the service URL the client talks to instead of the region's.
+        /// </summary>
+        private string? ServiceUrl = SecretsConnector.GetSecretValue("DigitalOcean-Spaces-ServiceUrl");
 
         /// <summary>
         /// Region defaults to France1, the only region GetServiceUrl maps. Any other value makes
@@ -38,7 +42,7 @@ namespace Photo
             switch (region)
             {
                 case LanriNia.Models.Helpers.BucketHelper.DigitalOceanBucketRegion.France1:
-                    return "https://fra1.digitaloceanspaces.com";
+                    return ServiceUrl ?? "https://fra1.digitaloceanspaces.com";
                 default:
                     throw new Exception("Invalid DigitalOceanBucketRegion enum");
             }
@@ -95,7 +99,10 @@ namespace Photo
             {
                 BucketName = DestinationBucket,
                 Key = key,
-                Expires = expires
+                Expires = expires,
+                // The link takes the scheme of the service URL, which is http only when the
+                // ServiceUrl setting says so.
+                Protocol = Client.Config.ServiceURL.StartsWith("http://") ? Protocol.HTTP : Protocol.HTTPS
             };
             presignedUrl = await Client.GetPreSignedURLAsync(request);
             return (true, presignedUrl);
@@ -126,7 +133,8 @@ namespace Photo
                 if (response.HttpStatusCode != HttpStatusCode.OK)
                     return (false, new List<Amazon.S3.Model.S3Object>()); // Handle failure explicitly
 
-                s3Objects.AddRange(response.S3Objects);
+                // AWSSDK.S3 4 leaves S3Objects null for a page with no objects.
+                s3Objects.AddRange(response.S3Objects ?? new List<Amazon.S3.Model.S3Object>());
                 // The last page has a null NextContinuationToken, which ends the loop. Otherwise
                 // the token fetches the next page, which holds up to 1000 keys by default.
                 continuationToken = response.NextContinuationToken;
@@ -151,7 +159,8 @@ namespace Photo
                 Key = key
             };
             DeleteObjectResponse response = await Client.DeleteObjectAsync(request);
-            if (response.HttpStatusCode == HttpStatusCode.OK)
+            // S3 answers a delete with 204 No Content.
+            if (response.HttpStatusCode == HttpStatusCode.OK || response.HttpStatusCode == HttpStatusCode.NoContent)
                 return true;
             return false;
         }
