@@ -182,7 +182,7 @@ public sealed class Database
 public static class SqlTranslator
 {
     private const string Part = @"(?:\[[^\]]+\]|[A-Za-z_][\w$#]*)";
-    private static readonly Regex ThreePartName = new($@"(?:(?=\[)|(?<![\w\[.$#]))({Part})\s*\.\s*({Part})?\s*\.\s*({Part})");
+    private static readonly Regex ThreePartName = new($@"(?:(?=\[)|(?<![\w\[.$#]))({Part})[ \t]*\.[ \t]*({Part})?[ \t]*\.[ \t]*({Part})");
     private static readonly Regex SessionSet = new(
         @"\bSET\s+(NOCOUNT|FMTONLY|NO_BROWSETABLE|XACT_ABORT|ANSI_\w+|QUOTED_IDENTIFIER|ARITHABORT|CONCAT_NULL_YIELDS_NULL|IMPLICIT_TRANSACTIONS|NUMERIC_ROUNDABORT|DATEFORMAT|DATEFIRST|LANGUAGE|TEXTSIZE|LOCK_TIMEOUT|DEADLOCK_PRIORITY|ROWCOUNT|TRANSACTION\s+ISOLATION\s+LEVEL)\b[^;\r\n]*",
         RegexOptions.IgnoreCase);
