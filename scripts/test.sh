@@ -29,7 +29,7 @@ if [ ${#need[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" > "$run/apt.log"
 fi
 
-dotnet build LanriNia.sln -nologo -v q
+dotnet build LanriNia.sln -nologo -v q -clp:ErrorsOnly
 
 # PostgreSQL: Debian's cluster on loopback, with the user and database lanrinia.
 read -r pg_version pg_cluster _ < <(pg_lsclusters -h | head -n 1)
@@ -52,6 +52,7 @@ mysql="Server=127.0.0.1;Port=3306;Database=lanrinia;Uid=lanrinia;Pwd=lanrinia;Ss
 
 # RabbitMQ: Debian's broker on loopback (user guest).
 rabbitmqctl -q status > /dev/null 2>&1 || rabbitmq-server -detached
+wait_port 5672 "RabbitMQ"
 rabbitmqctl -q await_startup > /dev/null
 
 # FTP: Debian's pyftpdlib on loopback, user lanrinia with a writable folder.
