@@ -81,11 +81,12 @@ public class EventingTests : IAsyncLifetime
             received.Enqueue((Encoding.UTF8.GetString(body.Span), headers, key));
             return Task.FromResult(true);
         });
-        await Assert.ThrowsAsync<InvalidOperationException>(() => consumer.StartConsuming(_name, "apport.#", _name + ".q", (_, _, _) => Task.FromResult(true)));
 
         await using var publisher = new EventPublisher(_connection);
         await publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(Event(7));
         await Until(() => received.Count == 1);
+        // IsRunning is set when the broker's consume-ok is dispatched, which comes before the first delivery.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => consumer.StartConsuming(_name, "apport.#", _name + ".q", (_, _, _) => Task.FromResult(true)));
 
         var (json, headers, routingKey) = received.Single();
         Assert.Equal(JsonSerializer.Serialize(new ApportTelegramEvent(ApportTelegramType.RegistrationOfShipment, 7)), json);
@@ -139,10 +140,10 @@ public class EventingTests : IAsyncLifetime
 
         await consumer.StopConsuming();
         await publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(Event(10));
-        await Task.Delay(500);
-        Assert.Equal(1, deliveries);
         await using var channel = await _connection.CreateChannelAsync();
-        Assert.Equal(1u, await channel.MessageCountAsync(_name + ".q"));
+        await Until(() => channel.MessageCountAsync(_name + ".q").GetAwaiter().GetResult() == 1);
+        await Task.Delay(200);
+        Assert.Equal(1, deliveries);
 
         await Assert.ThrowsAsync<ArgumentNullException>(() => publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(null!));
         var noRoute = new TopicTelegramEvent<ApportTelegramEvent> { OutboundRoute = null! };

@@ -69,6 +69,10 @@ public class HttpRequestWrapperTests
         public int Count { get; set; }
     }
 
+    // The wrapper blocks pool threads (synchronous Execute, blocking rate-limit waits); on a two-core
+    // machine the pool adds threads slowly, which stalls the loopback server and spoils the timings.
+    static HttpRequestWrapperTests() => ThreadPool.SetMinThreads(32, 32);
+
     private static LoopbackServer.Reply Ok(string body = "{\"Name\":\"n\",\"Count\":2}", Dictionary<string, string>? headers = null) => new(200, body, headers);
 
     [Fact]
@@ -144,9 +148,9 @@ public class HttpRequestWrapperTests
     {
         using var server = new LoopbackServer(_ => Ok());
         var http = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting(2, 1);
-        Assert.True(await Milliseconds(async () => { await http.Get("a"); await http.Get("b"); }) < 900);
-        Assert.True(await Milliseconds(() => http.Get("c")) >= 950);
-        Assert.True(await Milliseconds(async () => { await http.Get("d"); await http.Get("e"); }) < 900);
+        Assert.InRange(await Milliseconds(async () => { await http.Get("a"); await http.Get("b"); }), 0, 899);
+        Assert.InRange(await Milliseconds(() => http.Get("c")), 950, 5000);
+        Assert.InRange(await Milliseconds(async () => { await http.Get("d"); await http.Get("e"); }), 0, 899);
         Assert.Throws<Exception>(() => http.AddRateLimiting("X-Remaining", 1));
     }
 
@@ -162,10 +166,10 @@ public class HttpRequestWrapperTests
         var byHandler = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting("X-Remaining", response => { handled.Add(response.StatusCode); return 1; });
         foreach (var http in new[] { byCount, byHeaders, byHandler })
         {
-            Assert.True(await Milliseconds(() => http.Get("a")) < 900);
+            Assert.InRange(await Milliseconds(() => http.Get("a")), 0, 899);
             remaining = "5";
-            Assert.True(await Milliseconds(() => http.Get("b")) >= 950);
-            Assert.True(await Milliseconds(() => http.Get("c")) < 900);
+            Assert.InRange(await Milliseconds(() => http.Get("b")), 950, 5000);
+            Assert.InRange(await Milliseconds(() => http.Get("c")), 0, 899);
             remaining = "0";
         }
         Assert.Equal(3, handled.Count);
