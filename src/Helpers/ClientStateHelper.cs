@@ -17,7 +17,9 @@ namespace LanriNia.Helpers
             var parameters = new List<SqlParameter>();
             parameters.Add(new SqlParameter("@ordernumber", ordernumber));
             // The cast throws if the column is not a string; a missing row or NULL gives null.
-            return (string)SqlHelper.ExecuteScalarMsSql(query, ConnectionManager.GetDatahubConnection(), parameters);
+            using var connection = ConnectionManager.GetDatahubConnection();
+            var state = SqlHelper.ExecuteScalarMsSql(query, connection, parameters);
+            return state is DBNull ? null : (string)state;
         }
     }
 }

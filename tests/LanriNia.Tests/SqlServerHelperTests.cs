@@ -21,11 +21,20 @@ public class SqlServerHelperTests
     public void ClientStateIsFoundByEitherOrderNumber()
     {
         Execute("DELETE FROM [CCBrokerCollection].[msgbroker].[OrderNumberMapping]");
-        Execute("INSERT INTO [CCBrokerCollection].[msgbroker].[OrderNumberMapping] VALUES ('AP-1', 'SO-1', 'Picked')");
+        Execute("INSERT INTO [CCBrokerCollection].[msgbroker].[OrderNumberMapping] VALUES ('AP-1', 'SO-1', 'Picked'), ('AP-3', 'SO-3', NULL)");
         var helper = new ClientStateHelper();
         Assert.Equal("Picked", helper.GetClientStateByOrdernumber("AP-1"));
         Assert.Equal("Picked", helper.GetClientStateByOrdernumber("SO-1"));
         Assert.Null(helper.GetClientStateByOrdernumber("SO-2"));
+        Assert.Null(helper.GetClientStateByOrdernumber("SO-3"));
+
+        // Each lookup gives its connection back, so more lookups than the pool holds all answer.
+        var smallPool = Environment.GetEnvironmentVariable("Datahub-Master-ConnectionString") + ";Max Pool Size=2;Connect Timeout=3";
+        TestSetup.WithEnvironment("Datahub-Master-ConnectionString", smallPool, () =>
+        {
+            dynamic freshHelper = Activator.CreateInstance(TestSetup.FreshLibrary().GetType("LanriNia.Helpers.ClientStateHelper", throwOnError: true)!)!;
+            for (var i = 0; i < 5; i++) Assert.Equal("Picked", (string)freshHelper.GetClientStateByOrdernumber("AP-1"));
+        });
     }
 
     [Fact]

@@ -10,12 +10,15 @@ public static class TestSetup
 {
     /// <summary>
     /// Loads a second copy of the library whose static state (secrets read once, cached
-    /// singletons) starts afresh, and calls a public static method of it by type and name.
+    /// singletons) starts afresh.
     /// </summary>
+    public static Assembly FreshLibrary() =>
+        new AssemblyLoadContext(null, isCollectible: true).LoadFromAssemblyPath(typeof(LanriNia.Helpers.ConnectionManager).Assembly.Location);
+
+    /// <summary>Calls a public static method of a fresh copy of the library by type and name.</summary>
     public static object? CallInFreshLibrary(string typeName, string methodName)
     {
-        var context = new AssemblyLoadContext(null, isCollectible: true);
-        var library = context.LoadFromAssemblyPath(typeof(LanriNia.Helpers.ConnectionManager).Assembly.Location);
+        var library = FreshLibrary();
         try
         {
             return library.GetType(typeName, throwOnError: true)!.GetMethod(methodName, Type.EmptyTypes)!.Invoke(null, null);
