@@ -146,14 +146,16 @@ public sealed class Database
     }
 
     /// <summary>
-    /// The declared type gives the column's type; where SQLite knows none (an expression), the
-    /// values decide. Integers that don't fit an int make a bigint.
+    /// The declared type gives the column's type, and a declared DECIMAL(p,s) its scale; where
+    /// SQLite knows none (an expression), the values decide. Integers that don't fit an int make a
+    /// bigint.
     /// </summary>
     private static Column ColumnFor(string name, string typeName, List<object> values)
     {
         var t = typeName.ToUpperInvariant();
         int paren = t.IndexOf('(');
         bool max = t.Contains("MAX");
+        var declaredScale = Regex.Match(t, @",\s*(\d+)\s*\)");
         if (paren >= 0) t = t[..paren];
         SqlType type;
         if (t.Contains("BIGINT")) type = SqlType.BigInt;
@@ -173,7 +175,8 @@ public sealed class Database
             type = SqlType.VarBinaryMax;
         byte scale = 0;
         if (type == SqlType.Decimal)
-            scale = values.Select(v => (byte)Values.ToDecimal(v).Scale).DefaultIfEmpty((byte)2).Max();
+            scale = declaredScale.Success ? byte.Parse(declaredScale.Groups[1].Value)
+                : values.Select(v => (byte)Values.ToDecimal(v).Scale).DefaultIfEmpty((byte)2).Max();
         return new Column(name, type, scale);
     }
 }

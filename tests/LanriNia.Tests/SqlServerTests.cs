@@ -25,7 +25,7 @@ public class SqlServerTests
         using var conn = ConnectionManager.GetDatahubConnection();
         SqlHelper.ExecuteNonQueryMsSql("DROP TABLE IF EXISTS [Test].[dbo].[BulkRows]", conn);
         SqlHelper.ExecuteNonQueryMsSql(@"CREATE TABLE [Test].[dbo].[BulkRows] ([Id] INT NOT NULL, [Name] NVARCHAR(50) NULL,
-            [Big] BIGINT NULL, [Active] BIT NOT NULL, [Price] DECIMAL(18,2) NULL, [Ratio] FLOAT NULL, [At] DATETIME NULL)", conn);
+            [Big] BIGINT NULL, [Active] BIT NOT NULL, [Price] DECIMAL(18,2) NULL, [Ratio] FLOAT NULL, [At] DATETIME NULL, [Weight] DECIMAL(9,3) NULL)", conn);
 
         var at = new DateTime(2026, 3, 3, 14, 5, 9, 120);
         var rows = new DataTable();
@@ -36,8 +36,9 @@ public class SqlServerTests
         rows.Columns.Add("Price", typeof(decimal));
         rows.Columns.Add("Ratio", typeof(double));
         rows.Columns.Add("At", typeof(DateTime));
-        rows.Rows.Add("første", 1, 5_000_000_000L, true, 12.5m, 0.25, at);
-        rows.Rows.Add(DBNull.Value, 2, DBNull.Value, false, DBNull.Value, DBNull.Value, DBNull.Value);
+        rows.Columns.Add("Weight", typeof(decimal));
+        rows.Rows.Add("første", 1, 5_000_000_000L, true, 12.5m, 0.25, at, 250.125m);
+        rows.Rows.Add(DBNull.Value, 2, DBNull.Value, false, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
         conn.Open();
         Assert.True(SqlHelper.BulkInsertMsSql(rows, "[Test].[dbo].[BulkRows]", conn));
 
@@ -46,8 +47,8 @@ public class SqlServerTests
         var parameters = new List<SqlParameter> { new("@active", true), new("@from", at.AddDays(-1)), new("@min", 10m) };
         var table = SqlHelper.GetDataTableMsSql("SELECT * FROM [Test].[dbo].[BulkRows] WHERE [Active] = @active AND [At] > @from AND [Price] > @min", conn, parameters);
         var row = Assert.Single(table.Rows.Cast<DataRow>());
-        Assert.Equal((1, "første", 5_000_000_000L, true, 12.50m, 0.5, at),
-            (row.Field<int>("Id"), row.Field<string>("Name"), row.Field<long>("Big"), row.Field<bool>("Active"), row.Field<decimal>("Price"), row.Field<double>("Ratio"), row.Field<DateTime>("At")));
+        Assert.Equal((1, "første", 5_000_000_000L, true, 12.50m, 0.5, at, 250.125m),
+            (row.Field<int>("Id"), row.Field<string>("Name"), row.Field<long>("Big"), row.Field<bool>("Active"), row.Field<decimal>("Price"), row.Field<double>("Ratio"), row.Field<DateTime>("At"), row.Field<decimal>("Weight")));
 
         conn.Open();
         Assert.Equal(1, SqlHelper.ExecuteScalarMsSql("SELECT COUNT(*) FROM [Test].[dbo].[BulkRows] WHERE [Name] IS NULL AND [Id] = @id", conn, new List<SqlParameter> { new("@id", 2) }));
