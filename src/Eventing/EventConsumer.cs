@@ -229,13 +229,14 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
 
         _channel = await _connection.CreateChannelAsync();
 
-        // Declare queue with quorum type and delivery limit
+        // Declare queue with quorum type, and a delivery limit only when one above 0 is given
         var arguments = new Dictionary<string, object>
         {
             { "x-queue-type", "quorum" },
-            { "x-delivery-limit", deliveryLimit },
             { "x-dead-letter-exchange", deadLetterExchange ?? _deadletterExchange }
         };
+        if (deliveryLimit > 0)
+            arguments.Add("x-delivery-limit", deliveryLimit);
 
         // Redeclaring an existing queue with different arguments makes the broker reject it, so
         // these settings must match the live queue.

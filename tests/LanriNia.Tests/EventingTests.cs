@@ -48,7 +48,7 @@ public class EventingTests : IAsyncLifetime
     {
         await using (var channel = await _connection.CreateChannelAsync())
         {
-            foreach (var queue in new[] { _name + ".q", _name + ".dead" }) await channel.QueueDeleteAsync(queue);
+            foreach (var queue in new[] { _name + ".q", _name + ".default", _name + ".dead" }) await channel.QueueDeleteAsync(queue);
             foreach (var exchange in new[] { _name, _name + ".dead" }) await channel.ExchangeDeleteAsync(exchange);
         }
         await _connection.DisposeAsync();
@@ -113,6 +113,11 @@ public class EventingTests : IAsyncLifetime
             if (Interlocked.Increment(ref deliveries) == 1) return Task.FromResult(false);
             throw new InvalidOperationException("handler failed");
         }, deliveryLimit: 2, deadletterExchange: _name + ".dead");
+        // With no delivery limit given, a failed message comes back until it is acknowledged.
+        int defaultDeliveries = 0;
+        await using var defaultConsumer = Consumer();
+        await defaultConsumer.StartConsuming(_name, "apport.#", _name + ".default", (_, _, _) =>
+            Task.FromResult(Interlocked.Increment(ref defaultDeliveries) > 1));
 
         await using var publisher = new EventPublisher(_connection);
         await publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(Event(8));
@@ -122,6 +127,7 @@ public class EventingTests : IAsyncLifetime
         await Until(() => (dead ??= channel.BasicGetAsync(_name + ".dead", autoAck: true).GetAwaiter().GetResult()) != null);
         Assert.Equal(3, deliveries);
         Assert.Contains("\"TelegramID\":8", Encoding.UTF8.GetString(dead!.Body.Span));
+        await Until(() => defaultDeliveries == 2 && channel.MessageCountAsync(_name + ".default").GetAwaiter().GetResult() == 0);
     }
 
     [Fact]
