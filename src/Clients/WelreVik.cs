@@ -1,4 +1,5 @@
 using FluentFTP;
+using FluentFTP.Exceptions;
 
 namespace LanriNia.Clients;
 
@@ -17,8 +18,7 @@ public class WelreVik
             username,
             password,
             port);
-        // Connecting here means a bad host or bad credentials fail at construction, and any
-        // setting applied afterwards reaches a client that is already connected.
+        // Connecting here means a bad host or bad credentials fail at construction.
         Client.Connect();
     }
 
@@ -28,6 +28,10 @@ public class WelreVik
     public FtpClient AddEncryptionMode(FtpEncryptionMode encryptionMode)
     {
         Client.Config.EncryptionMode = encryptionMode;
+        // The open session was set up without this mode, so it is opened again under it; a server
+        // that can't give the mode refuses here, as a bad login does at construction.
+        Client.Disconnect();
+        Client.Connect();
         // Returns the underlying client so callers can chain further configuration onto it.
         return Client;
     }
@@ -54,7 +58,8 @@ public class WelreVik
     public MemoryStream DownloadFile(string remotePath)
     {
         MemoryStream ms = new MemoryStream();
-        Client.DownloadStream(ms, remotePath);
+        if (!Client.DownloadStream(ms, remotePath))
+            throw new FtpException($"Download of {remotePath} failed.");
         // Rewinding lets the caller read the downloaded bytes from the start without seeking
         // first.
         ms.Position = 0; // Reset position to the beginning of the stream

@@ -16,6 +16,7 @@ public class EventPublisher : IEventPublisher, IAsyncDisposable
 {
     private readonly IConnection _connection;
     private IChannel? _channel;
+    private readonly HashSet<string> _declaredExchanges = new();
     private bool _disposed;
 
     private static readonly ActivitySource ActivitySource = new("LanriNia.Eventing.EventPublisher");
@@ -47,13 +48,16 @@ public class EventPublisher : IEventPublisher, IAsyncDisposable
         activity?.SetTag("messaging.route.direction", eventParam.OutboundRoute.Direction.ToString());
         activity?.SetTag("messaging.event.type", typeof(EventType).FullName ?? typeof(EventType).Name);
 
-        // The exchange is declared only when the first channel is opened, so a later event naming
-        // a different exchange is published without being declared here.
+        // The channel is opened once; each exchange is declared the first time an event names it.
         if (_channel == null)
         {
             _channel = await _connection.CreateChannelAsync();
+        }
+        if (!_declaredExchanges.Contains(exchange))
+        {
             // Ensure exchange exists and is declared (idempotent)
             await _channel.ExchangeDeclareAsync(exchange: exchange, type: ExchangeType.Topic, durable: eventParam.OutboundRoute.Durable);
+            _declaredExchanges.Add(exchange);
         }
 
         // Only Data is serialized; the route, content type and other event fields travel as

@@ -24,16 +24,16 @@ public static class MailManager
 		return MailApi ??= new MandrillApi(ApiKey);
 	}
 	
-	public static void SendMail(List<string> recipients, string subject, string mailbody)
+	public static Task SendMail(List<string> recipients, string subject, string mailbody)
     {
-        SendMail(DefaultSender, recipients, subject, mailbody);
+        return SendMail(DefaultSender, recipients, subject, mailbody);
     }
     
 	/// <summary>
-	/// Because this is async void, the exception wrapped below cannot be awaited by the caller. It
-	/// is raised on the synchronisation context instead.
+	/// A failed send faults the returned task with the exception wrapped below, so a caller that
+	/// awaits it can catch the failure.
 	/// </summary>
-	public static async void SendMail(string sender, List<string> recipients, string subject, string mailbody)
+	public static async Task SendMail(string sender, List<string> recipients, string subject, string mailbody)
 	{
 		var messageObj = new MandrillMessage
 		{

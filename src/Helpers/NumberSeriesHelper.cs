@@ -17,20 +17,21 @@ namespace LanriNia.Helpers
                  new System.Data.SqlClient.SqlParameter("@seriesName", seriesName.ToString())
             };
 
-            // The same query runs twice, so the series table is read two times per call.
+            // Read and increment in one statement, which gives LastUsedID as it was before the
+            // increment, so two callers at the same time never get the same value.
+            string incrementSql = $@"UPDATE [DatahubConfig].[Config].[NumberSeries]
+                           SET [LastUsedID] = [LastUsedID] + 1
+                           OUTPUT INSERTED.[LastUsedID] - 1 AS [LastUsedID]
+                           WHERE [Name] = @seriesName";
+
+            // The same query runs twice, so the series table is read two times per call; with
+            // autoIncrementNumberSeries the second read is the increment above.
             SqlHelper.GetDataTableMsSql(sql, ConnectionManager.GetDatahubConnection(), parameters);
 
-            var dtSeries = SqlHelper.GetDataTableMsSql(sql, ConnectionManager.GetDatahubConnection(), parameters);
+            var dtSeries = SqlHelper.GetDataTableMsSql(autoIncrementNumberSeries ? incrementSql : sql, ConnectionManager.GetDatahubConnection(), parameters);
 
             // Throws if no row matches the series name; LastUsedID must be a non-null int.
             var latestUsedNumber = dtSeries.Rows[0].Field<Int32>("LastUsedID");
-
-            // Read and increment are separate statements with no transaction, so two callers can
-            // read the same value before either increments.
-            if (autoIncrementNumberSeries)
-            {
-                IncrementNumber(seriesName: seriesName);
-            }
 
             // With defaults the table is unchanged and LastUsedID + 1 is returned, e.g. stored 41
             // gives 42.

@@ -190,19 +190,21 @@ public static class SqlTranslator
         @"\bSET\s+(NOCOUNT|FMTONLY|NO_BROWSETABLE|XACT_ABORT|ANSI_\w+|QUOTED_IDENTIFIER|ARITHABORT|CONCAT_NULL_YIELDS_NULL|IMPLICIT_TRANSACTIONS|NUMERIC_ROUNDABORT|DATEFORMAT|DATEFIRST|LANGUAGE|TEXTSIZE|LOCK_TIMEOUT|DEADLOCK_PRIORITY|ROWCOUNT|TRANSACTION\s+ISOLATION\s+LEVEL)\b[^;\r\n]*",
         RegexOptions.IgnoreCase);
     private static readonly Regex Top = new(@"\bSELECT\s+TOP\s*(?:\(\s*(@\w+|\d+)\s*\)|(\d+))", RegexOptions.IgnoreCase);
+    private static readonly Regex Output = new(@"(?<!\[)\bOUTPUT\s+(.+?)(?=\s+WHERE\b|\s*;?\s*$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex Identity = new(@"\b(?:BIG)?INT\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?(?:\s+PRIMARY\s+KEY)?", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Three-part names [Db].[Schema].[Table] become one SQLite name [Db.Schema.Table]; SELECT TOP
     /// (n) becomes LIMIT n; session SET statements, GO and the N before string literals are
-    /// dropped; IDENTITY columns become SQLite's auto-increment key; (MAX) sizes are dropped.
+    /// dropped; IDENTITY columns become SQLite's auto-increment key; (MAX) sizes are dropped; an
+    /// OUTPUT of INSERTED values becomes RETURNING.
     /// String literals are left as they are.
     /// </summary>
     public static string Translate(string sql)
     {
         var parts = Regex.Split(sql, @"('(?:[^']|'')*')");
         var output = new StringBuilder();
-        string? limit = null;
+        string? limit = null, returning = null;
         for (int i = 0; i < parts.Length; i++)
         {
             var part = parts[i];
@@ -217,6 +219,7 @@ public static class SqlTranslator
             part = ThreePartName.Replace(part, m => "[" + string.Join(".", new[] { m.Groups[1], m.Groups[2], m.Groups[3] }
                 .Select(g => g.Value.Trim('[', ']')).Where(v => v.Length > 0)) + "]");
             part = Top.Replace(part, m => { limit = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value; return "SELECT"; });
+            part = Output.Replace(part, m => { returning = Regex.Replace(m.Groups[1].Value, @"\bINSERTED\.", "", RegexOptions.IgnoreCase); return ""; });
             part = Identity.Replace(part, "INTEGER PRIMARY KEY AUTOINCREMENT");
             part = Regex.Replace(part, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);
             part = Regex.Replace(part, @"\b(GETDATE|SYSDATETIME)\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')", RegexOptions.IgnoreCase);
@@ -227,6 +230,8 @@ public static class SqlTranslator
         var text = output.ToString().Trim();
         if (limit != null)
             text = text.TrimEnd(';', ' ', '\r', '\n', '\t') + " LIMIT " + limit;
+        if (returning != null)
+            text = text.TrimEnd(';', ' ', '\r', '\n', '\t') + " RETURNING " + returning;
         return text.Trim(';', ' ', '\r', '\n', '\t').Length == 0 ? "" : text;
     }
 }

@@ -49,15 +49,15 @@ public class EventingTests : IAsyncLifetime
         await using (var channel = await _connection.CreateChannelAsync())
         {
             foreach (var queue in new[] { _name + ".q", _name + ".default", _name + ".dead" }) await channel.QueueDeleteAsync(queue);
-            foreach (var exchange in new[] { _name, _name + ".dead" }) await channel.ExchangeDeleteAsync(exchange);
+            foreach (var exchange in new[] { _name, _name + ".dead", _name + ".other" }) await channel.ExchangeDeleteAsync(exchange);
         }
         await _connection.DisposeAsync();
         _tracing.Dispose();
     }
 
-    private TopicTelegramEvent<ApportTelegramEvent> Event(int id) => new()
+    private TopicTelegramEvent<ApportTelegramEvent> Event(int id, string? exchange = null) => new()
     {
-        OutboundRoute = new TopicRoute { Exchange = _name, RoutingKey = "apport.telegram.45", Direction = RouteDirection.Outbound },
+        OutboundRoute = new TopicRoute { Exchange = exchange ?? _name, RoutingKey = "apport.telegram.45", Direction = RouteDirection.Outbound },
         Data = new ApportTelegramEvent(ApportTelegramType.RegistrationOfShipment, id)
     };
 
@@ -100,6 +100,13 @@ public class EventingTests : IAsyncLifetime
         Assert.Equal((ActivityKind.Producer, ActivityKind.Consumer), (published.Kind, handled.Kind));
         Assert.Equal(published.TraceId, handled.TraceId);
         Assert.Equal(published.SpanId, handled.ParentSpanId);
+
+        // An event for another exchange gets that exchange declared, and the channel goes on publishing.
+        await publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(Event(11, _name + ".other"));
+        await publisher.PublishAsync<TopicTelegramEvent<ApportTelegramEvent>, ApportTelegramEvent>(Event(12));
+        await Until(() => received.Count == 2);
+        await using var channel = await _connection.CreateChannelAsync();
+        await channel.ExchangeDeclarePassiveAsync(_name + ".other");
     }
 
     [Fact]

@@ -49,6 +49,9 @@ public class FtpTests
         Assert.All(results, result => Assert.True(result.IsSuccess));
         Assert.Equal("two", File.ReadAllText(Path.Combine(folder, $"second-{tag}.txt")));
 
-        Assert.Equal(FtpEncryptionMode.Explicit, ftp.AddEncryptionMode(FtpEncryptionMode.Explicit).Config.EncryptionMode);
+        // This server has no TLS, so the session under the new mode is refused instead of going on in plain text.
+        Assert.Throws<FtpSecurityNotAvailableException>(() => ftp.AddEncryptionMode(FtpEncryptionMode.Explicit));
+        Assert.Equal(FtpEncryptionMode.None, ftp.AddEncryptionMode(FtpEncryptionMode.None).Config.EncryptionMode);
+        Assert.Contains($"single-{tag}.txt", ftp.ListDirectory().Select(item => item.Name));
     }
 }

@@ -13,15 +13,19 @@ public class MailTests
         {
             // The key is read once, when MailManager is first used.
             TestSetup.WithEnvironment("Mandrill-ApiKey", "test-key", () => MailManager.GetMailApi());
-            MailManager.SendMail(new List<string> { "a@shop.example", "b@shop.example", "a@shop.example" }, "Invoice 7", "<p>Hi</p>");
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (Directory.GetFiles(outbox, "*.eml").Length == 0 && DateTime.UtcNow < deadline) await Task.Delay(50);
+            await MailManager.SendMail(new List<string> { "a@shop.example", "b@shop.example", "a@shop.example" }, "Invoice 7", "<p>Hi</p>");
 
-            var text = await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(outbox, "*.eml")));
+            var sent = Assert.Single(Directory.GetFiles(outbox, "*.eml"));
+            var text = await File.ReadAllTextAsync(sent);
             Assert.Contains("From: noreply@shop.example", text);
             Assert.Contains("To: a@shop.example, b@shop.example\n", text);
             Assert.Contains("Subject: Invoice 7", text);
             Assert.Contains("<p>Hi</p>", text);
+
+            // A send that fails (here the outbox is a file, not a folder) reaches the caller.
+            Environment.SetEnvironmentVariable("Mandrill-Outbox", sent);
+            var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => MailManager.SendMail("x@shop.example", new List<string> { "a@shop.example" }, "s", "b"));
+            Assert.Equal("Failed to send email.", failed.Message);
         }
         finally
         {

@@ -47,6 +47,10 @@ public class SqlServerHelperTests
         Assert.Equal(41, NumberSeriesHelper.GetNumber(NumberSeriesName.FictionalBoxID, autoIncrementOutput: false));
         Assert.Equal("F000000042", NumberSeriesHelper.GetNumberFormatted(NumberSeriesName.FictionalBoxID, autoIncrementNumberSeries: true));
         Assert.Equal(42, NumberSeriesHelper.GetNumber(NumberSeriesName.FictionalBoxID, autoIncrementOutput: false));
+        // Callers taking numbers at the same time each get their own.
+        var taken = new System.Collections.Concurrent.ConcurrentBag<int>();
+        Parallel.For(0, 8, _ => taken.Add(NumberSeriesHelper.GetNumber(NumberSeriesName.FictionalBoxID, autoIncrementNumberSeries: true)));
+        Assert.Equal(Enumerable.Range(43, 8), taken.Order());
         NumberSeriesHelper.IncrementNumber(NumberSeriesName.BlankShipmentNumber);
         Assert.Equal("BSN0000000042", NumberSeriesHelper.GetNumberFormatted(NumberSeriesName.BlankShipmentNumber, autoIncrementOutput: false));
         Assert.Throws<NotImplementedException>(() => NumberSeriesHelper.GetNumberFormatted(NumberSeriesName.ShoppingFeed));
