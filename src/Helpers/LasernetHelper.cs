@@ -25,6 +25,10 @@ public static class LasernetHelper
     private static string TestBCBackupPath = @"\\fileserver.example\shared\IT\Backup\LasernetDocuments\BC\TEST";
     private static string TestWMSOutputPath = @"\\printserver.example\Incoming\WMS\TEST";
     private static string TestWMSBackupPath = @"\\fileserver.example\shared\IT\Backup\LasernetDocuments\WMS\TEST";
+
+    // XmlSerializer builds a new assembly for each instance made with extra types, so one is kept
+    // for each set of header and body types.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, XmlSerializer> Serializers = new();
     
     /// <summary>
     /// Writes the same XML to the print-server input folder and to a backup folder, then logs the
@@ -60,11 +64,11 @@ public static class LasernetHelper
 
     private static string GetFilename(LasernetDocument document, string identifier)
     {
-        // The format "dd-MM-HH hh.mm.ss" puts the hour in twice: once in 24-hour form and once in
-        // 12-hour form, with no year. For example, 14:05:09 on 3 March gives "03-03-14 02.05.09".
-        // Two calls in the same second with the same type, subtype and identifier get the same
-        // name.
-        string timestamp = DateTime.Now.ToString("dd-MM-HH hh.mm.ss");
+        // The format "dd-MM-yyyy-HH hh.mm.ss" puts the hour in twice: once in 24-hour form and
+        // once in 12-hour form. For example, 14:05:09 on 3 March 2026 gives
+        // "03-03-2026-14 02.05.09". Two calls in the same second with the same type, subtype and
+        // identifier get the same name.
+        string timestamp = DateTime.Now.ToString("dd-MM-yyyy-HH hh.mm.ss", System.Globalization.CultureInfo.InvariantCulture);
 
         string filename = document.DocumentType;
 
@@ -159,7 +163,7 @@ public static class LasernetHelper
             // never written to.
             using (XmlWriter writer = XmlWriter.Create(path, settings))
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(LasernetDocument), types.ToArray());
+                XmlSerializer serializer = Serializers.GetOrAdd(string.Join(";", types.Select(type => type.AssemblyQualifiedName)), _ => new XmlSerializer(typeof(LasernetDocument), types.ToArray()));
             
                 serializer.Serialize(writer, document);
             }   

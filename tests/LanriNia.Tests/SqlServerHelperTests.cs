@@ -1,5 +1,7 @@
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
+using System.Xml.Serialization;
 using LanriNia.Helpers;
 using LanriNia.Models.Helpers.LasernetHelper;
 using LanriNia.Models.Helpers.LasernetHelper.Documents;
@@ -105,11 +107,14 @@ public class SqlServerHelperTests
         Execute("DELETE FROM [ValsaTor].[consignment].[DocumentErrorLog]");
         var folder = Directory.CreateTempSubdirectory().FullName;
         var previous = Environment.CurrentDirectory;
+        var culture = CultureInfo.CurrentCulture;
         Environment.CurrentDirectory = folder;
         try
         {
             var printer = new Printer(1, "Pack 1", @"\\print\pack1", PrinterType.Document, "PACK1", "FS01", true, DateTime.Now);
-            var header = new LasernetDispatchNoteHeader { References = new() { Ordernumber = "SO-77" } };
+            var dates = (new DateTime(2024, 3, 13), new DateTime(2024, 3, 5), new DateTime(2024, 3, 14));
+            var header = new LasernetDispatchNoteHeader { References = new() { Ordernumber = "SO-77" },
+                PackagingInformation = new() { PackagingDate = dates.Item1, OrderDate = dates.Item2, DeliveryDate = dates.Item3 } };
             Assert.True(LasernetHelper.CreateLasernetDocument(new LasernetDocument("DispatchNote", "Standard", printer, header), LasernetInputFolder.WMS, "SO-77"));
             Assert.False(LasernetHelper.CreateLasernetDocument(new LasernetDocument("DispatchNote", "", printer, null!), LasernetInputFolder.BC, "SO-78", testprint: true));
 
@@ -120,16 +125,29 @@ public class SqlServerHelperTests
             var xml = File.ReadAllText(Path.Combine(folder, files[0]!));
             Assert.Contains("<Ordernumber>SO-77</Ordernumber>", xml);
             Assert.Contains("<PrinterBaseName>PACK1</PrinterBaseName>", xml);
+            // The day-first dates read back as written under a month-first culture.
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            using (var file = File.OpenRead(Path.Combine(folder, files[0]!)))
+            {
+                var read = (LasernetDispatchNoteHeader)((LasernetDocument)new XmlSerializer(typeof(LasernetDocument), new[] { typeof(LasernetDispatchNoteHeader) }).Deserialize(file)!).Header;
+                Assert.Equal(dates, (read.PackagingInformation!.PackagingDate, read.PackagingInformation.OrderDate, read.PackagingInformation.DeliveryDate));
+            }
 
             var log = Assert.Single(Query("SELECT * FROM [ValsaTor].[consignment].[DocumentLog]").Rows.Cast<DataRow>());
             Assert.Equal(("SO-77", "DispatchNote", "Standard", false), (log["Identifier"], log["DocumentType"], log["DocumentSubType"], log["TestPrint"]));
             Assert.StartsWith("DispatchNote_Standard_SO-77_", (string)log["Filename"]);
             var error = Assert.Single(Query("SELECT * FROM [ValsaTor].[consignment].[DocumentErrorLog]").Rows.Cast<DataRow>());
             Assert.Equal("SO-78", error["Identifier"]);
+
+            // Documents of the same types share one serializer instead of each building an assembly.
+            var generated = AppDomain.CurrentDomain.GetAssemblies().Count(assembly => assembly.IsDynamic);
+            Assert.True(LasernetHelper.CreateLasernetDocument(new LasernetDocument("DispatchNote", "Standard", printer, header), LasernetInputFolder.WMS, "SO-79"));
+            Assert.Equal(generated, AppDomain.CurrentDomain.GetAssemblies().Count(assembly => assembly.IsDynamic));
         }
         finally
         {
             Environment.CurrentDirectory = previous;
+            CultureInfo.CurrentCulture = culture;
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using LanriNia.Models.Helpers.LasernetHelper.Attributes;
 
@@ -146,16 +147,14 @@ namespace LanriNia.Models.Helpers.LasernetHelper.Documents
         {
             get
             {
-                // ToString here uses the current culture, so the date separator in the output can
-                // differ from a dot under some cultures.
-                return this.PackagingDate.ToString("dd.MM.yyyy");
+                // Written and read in the invariant culture, so the text is day.month.year under
+                // any current culture, and invalid text throws FormatException during
+                // deserialisation.
+                return this.PackagingDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
             set
             {
-                // DateTime.Parse reads by the current culture, so "05.03.2024" may come back as 3
-                // May under a month-first culture, and invalid text throws FormatException during
-                // deserialisation.
-                PackagingDate = DateTime.Parse(value);
+                PackagingDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
         }
 
@@ -172,11 +171,11 @@ namespace LanriNia.Models.Helpers.LasernetHelper.Documents
         {
             get
             {
-                return this.OrderDate.ToString("dd.MM.yyyy");
+                return this.OrderDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
             set
             {
-                OrderDate = DateTime.Parse(value);
+                OrderDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
         }
 
@@ -193,11 +192,11 @@ namespace LanriNia.Models.Helpers.LasernetHelper.Documents
         {
             get
             {
-                return this.DeliveryDate.ToString("dd.MM.yyyy");
+                return this.DeliveryDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
             set
             {
-                DeliveryDate = DateTime.Parse(value);
+                DeliveryDate = DateTime.ParseExact(value, "dd.MM.yyyy", CultureInfo.InvariantCulture);
             }
         }
 
