@@ -36,9 +36,15 @@ namespace LanriNia.Helpers
             }
 
             SqlDataAdapter adapter = new(cmd);
-            adapter.Fill(dt);
-            conn.Close();
-            adapter.Dispose();
+            try
+            {
+                adapter.Fill(dt);
+            }
+            finally
+            {
+                conn.Close();
+                adapter.Dispose();
+            }
 
             return dt;
         }
@@ -109,8 +115,15 @@ namespace LanriNia.Helpers
             }
 
             // Returns the number of rows affected, or -1 for statements that report no row count.
-            var retval = cmd.ExecuteNonQuery();
-            conn.Close();
+            int retval;
+            try
+            {
+                retval = cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+            }
 
             return retval;
         }

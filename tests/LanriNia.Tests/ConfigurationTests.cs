@@ -62,6 +62,12 @@ public class ConfigurationTests
             Assert.Equal("Server=first", ConnectionStringInNewScope(provider));
             clock.Advance(TimeSpan.FromMinutes(2));
             Assert.Equal("Server=second", ConnectionStringInNewScope(provider));
+            // A refresh that finds no value keeps the credentials it has.
+            TestSetup.WithEnvironment("Test-Datahub", null, () =>
+            {
+                clock.Advance(TimeSpan.FromMinutes(6));
+                Assert.Equal("Server=second", ConnectionStringInNewScope(provider));
+            });
             using var scope = provider.CreateScope();
             Assert.NotNull(scope.ServiceProvider.GetRequiredService<DatahubConn>());
         });

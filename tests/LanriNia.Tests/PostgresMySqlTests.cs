@@ -70,7 +70,7 @@ public class PostgresMySqlTests
     }
 
     [Fact]
-    public async Task WebApiConnAndMySQLConnRunAndAnswerFailuresWithDefaults()
+    public async Task WebApiConnAndMySQLConnRunAndRaiseFailures()
     {
         var logs = new LogCollector();
         using var provider = SqlServerTests.Services(logs);
@@ -82,7 +82,9 @@ public class PostgresMySqlTests
         Assert.Equal(2, await postgres.ExecuteScalarAsync<int>("SELECT count(*) FROM conn_rows"));
         Assert.Equal(2, postgres.GetDataTable("SELECT * FROM conn_rows").Rows.Count);
         Assert.Single((await postgres.GetDataTableAsync("SELECT * FROM conn_rows WHERE id = @a", new List<NpgsqlParameter> { new("a", 1) })).Rows);
-        Assert.Equal(0, postgres.ExecuteNonQuery("INSERT INTO missing_rows VALUES (1)"));
+        Assert.ThrowsAny<PostgresException>(() => postgres.ExecuteNonQuery("INSERT INTO missing_rows VALUES (1)"));
+        Assert.ThrowsAny<PostgresException>(() => postgres.GetDataTable("SELECT * FROM missing_rows"));
+        await Assert.ThrowsAnyAsync<PostgresException>(() => postgres.GetDataTableAsync("SELECT * FROM missing_rows"));
 
         var mysql = provider.GetRequiredService<MySQLConn>();
         mysql.ExecuteNonQuery("DROP TABLE IF EXISTS conn_rows");
@@ -92,8 +94,10 @@ public class PostgresMySqlTests
         Assert.Equal(2L, await mysql.ExecuteScalarAsync<long>("SELECT count(*) FROM conn_rows"));
         Assert.Equal(2, mysql.GetDataTable("SELECT * FROM conn_rows").Rows.Count);
         Assert.Single((await mysql.GetDataTableAsync("SELECT * FROM conn_rows WHERE id = @a", new List<MySqlParameter> { new("@a", 1) }, CancellationToken.None)).Rows);
-        Assert.Null(await mysql.ExecuteScalarAsync<int>("SELECT id FROM missing_rows"));
-        Assert.Empty((await mysql.GetDataTableAsync("SELECT * FROM missing_rows")).Columns);
+        await Assert.ThrowsAsync<MySqlException>(() => mysql.ExecuteScalarAsync<int>("SELECT id FROM missing_rows"));
+        await Assert.ThrowsAsync<MySqlException>(() => mysql.GetDataTableAsync("SELECT * FROM missing_rows"));
+        Assert.Throws<MySqlException>(() => mysql.GetDataTable("SELECT * FROM missing_rows"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => mysql.GetDataTableAsync("SELECT * FROM conn_rows", null, new CancellationToken(true)));
 
         Assert.Contains(logs.Messages, m => m.Contains("missing_rows") && m.Contains("does not exist"));
         Assert.Contains(logs.Messages, m => m == "Error executing query: SELECT * FROM missing_rows");

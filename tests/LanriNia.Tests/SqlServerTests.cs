@@ -90,11 +90,19 @@ public class SqlServerTests
         Assert.Equal(2, await datahub.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM [Test].[dbo].[Conn]"));
         Assert.Equal("a", datahub.ExecuteScalar("SELECT [Name] FROM [Test].[dbo].[Conn] WHERE [Id] = 1"));
 
-        var failed = await datahub.GetDataTableAsync("SELECT * FROM [Test].[dbo].[Missing]", new List<SqlParameter> { new("@x", 1) });
-        Assert.Empty(failed.Columns);
+        // A failed statement is logged and reaches the caller, rather than coming back as an empty result.
+        await Assert.ThrowsAsync<SqlException>(() => datahub.GetDataTableAsync("SELECT * FROM [Test].[dbo].[Missing]", new List<SqlParameter> { new("@x", 1) }));
         Assert.Contains(logs.Messages, m => m.StartsWith("SqlException executing query: SELECT * FROM [Test].[dbo].[Missing]"));
         Assert.Contains(logs.Messages, m => m.StartsWith("SQL Parameter: @x = 1"));
-        Assert.Equal(0, datahub.ExecuteNonQuery("UPDATE [Test].[dbo].[Missing] SET [Id] = 1"));
+        await Assert.ThrowsAsync<SqlException>(() => datahub.GetDataTableAsync("SELECT * FROM [Test].[dbo].[Missing]", containInfo: false));
+        Assert.Throws<SqlException>(() => datahub.GetDataTable("SELECT * FROM [Test].[dbo].[Missing]"));
+        Assert.Throws<SqlException>(() => datahub.ExecuteNonQuery("UPDATE [Test].[dbo].[Missing] SET [Id] = 1"));
+        foreach (IBaseSQLConn other in new IBaseSQLConn[] { provider.GetRequiredService<C5Conn>(), provider.GetRequiredService<ApportConn>(),
+                     provider.GetRequiredService<ASConn>(), provider.GetRequiredService<ASEmanConn>(), provider.GetRequiredService<AGRSQLConn>() })
+        {
+            Assert.Throws<SqlException>(() => other.GetDataTable("SELECT * FROM [Test].[dbo].[Missing]"));
+            await Assert.ThrowsAsync<SqlException>(() => other.GetDataTableAsync("SELECT * FROM [Test].[dbo].[Missing]"));
+        }
     }
 
     [Fact]

@@ -56,9 +56,10 @@ namespace LanriNia.Services.SQLServices
                 }
                 catch (Exception ex)
                 {
-                    // Errors are logged and swallowed, so callers get an empty or partly filled
-                    // table rather than an exception.
+                    // Errors are logged and passed on, so a failed read never looks like an empty
+                    // table.
                     Logger.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
                 return dataTable;  // Return the local variable
             });
@@ -97,6 +98,7 @@ namespace LanriNia.Services.SQLServices
                 catch (Exception ex)
                 {
                     Logger.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
                 return dataTable;  // Return the local variable
             }, cancellationToken);

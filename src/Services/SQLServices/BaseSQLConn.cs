@@ -10,8 +10,7 @@ namespace LanriNia.Services.SQLServices
 {
     /// <summary>
     /// Base for connection helpers: each call gets a connection from GetConnection, opens it, runs
-    /// one command and closes it again. Failures are logged and swallowed, so callers get
-    /// default(TR) instead of an exception.
+    /// one command and closes it again. Failures are logged and then thrown to the caller.
     /// </summary>
     public abstract class BaseSQLConn<TConn, TParam, TComm> : IBaseSQLConn where TConn : DbConnection where TParam :  DbParameter where TComm :  DbCommand
     {
@@ -23,14 +22,13 @@ namespace LanriNia.Services.SQLServices
         }
         /// <summary>
         /// Runs one command on a freshly opened connection. Any exception from the command action
-        /// is logged and the method returns default(TR), which is null for reference results and
-        /// zero for int.
+        /// is logged and thrown on.
         /// </summary>
         protected TR ExecuteCommand<TR>(string sql, List<TParam>? parameters, Func<DbCommand, TR> commandAction)
         {
             TR result = default;
-            // Open runs outside the try, so a failure to open reaches the caller instead of being
-            // logged and swallowed.
+            // Open runs outside the try, so a failure to open reaches the caller without being
+            // logged.
             var conn = Open();
             try
             {
@@ -53,6 +51,7 @@ namespace LanriNia.Services.SQLServices
             catch (Exception e)
             {
                 ExceptionHandler(e);
+                throw;
             }
             finally
             {
@@ -63,7 +62,7 @@ namespace LanriNia.Services.SQLServices
         }
         /// <summary>
         /// Async counterpart. Unlike the sync version, opening happens inside the try, so open
-        /// failures and cancellation are also swallowed and give default(TR).
+        /// failures are also logged; a cancellation is logged at debug level. Each is thrown on.
         /// </summary>
         protected async Task<TR> ExecuteCommandAsync<TR>(string sql, List<TParam>? parameters, Func<DbCommand, Task<TR>> commandAction, CancellationToken? cancellationToken = default)
         {
@@ -90,14 +89,17 @@ namespace LanriNia.Services.SQLServices
             catch (OperationCanceledException)
             {
                 Logger?.LogDebug("Database operation was cancelled");
+                throw;
             }
             catch (Exception ex) when (IsCancellationException(ex, cancellationToken))
             {
                 Logger?.LogDebug("Database operation was cancelled");
+                throw;
             }
             catch (Exception ex)
             {
                 ExceptionHandler(ex);
+                throw;
             }
             finally
             {

@@ -51,8 +51,7 @@ namespace LanriNia.Services.SQLServices
 
         public override DataTable GetDataTable(string sql, List<SqlParameter>? parameters = null)
         {
-            // GetDataTable returns an empty table on failure, because errors are logged both here
-            // and in ExecuteCommand.
+            // A failure is logged both here and in ExecuteCommand, and then thrown to the caller.
             return ExecuteCommand(sql, parameters, (cmd) =>
             {
                 var dt = new DataTable();
@@ -74,6 +73,7 @@ namespace LanriNia.Services.SQLServices
                 catch (Exception ex)
                 {
                     Logger?.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
 
                 return dt;
@@ -114,6 +114,7 @@ namespace LanriNia.Services.SQLServices
                 catch (Exception ex)
                 {
                     Logger?.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
 
                 return dt;

@@ -73,6 +73,7 @@ namespace LanriNia.Services.SQLServices
                 catch (Exception ex)
                 {
                     Logger?.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
 
                 return dt;
@@ -115,6 +116,7 @@ namespace LanriNia.Services.SQLServices
                 catch (SqlException ex) when (IsCancellationException(ex, cancellationToken))
                 {
                     Logger?.LogDebug("SQL query was cancelled");
+                    throw;
                 }
                 catch (SqlException sqlEx)
                 {
@@ -137,10 +139,12 @@ namespace LanriNia.Services.SQLServices
                     }
                     
                     Logger?.LogError(sqlEx, "SqlException executing query: {sql}", sql);
+                    throw;
                 }
                 catch (OperationCanceledException)
                 {
                     Logger?.LogDebug("SQL query was cancelled");
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -154,10 +158,11 @@ namespace LanriNia.Services.SQLServices
                     }
                     
                     Logger?.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
 
-                // Every failure path ends here with an empty or partly filled table; the caller
-                // gets no exception.
+                // Every failure path above is logged and thrown on, so only a read that ran
+                // gets here.
                 return dt;
             }, cancellationToken);
             #pragma warning restore CS8619 // Nullability of reference types in value doesn't match target type.
@@ -272,6 +277,7 @@ namespace LanriNia.Services.SQLServices
                 catch (SqlException ex) when (IsCancellationException(ex, cancellationToken))
                 {
                     Logger?.LogDebug("SQL query was cancelled");
+                    throw;
                 }
                 catch (SqlException sqlEx)
                 {
@@ -292,10 +298,12 @@ namespace LanriNia.Services.SQLServices
                     }
                     
                     Logger?.LogError(sqlEx, "SqlException executing query: {sql}", sql);
+                    throw;
                 }
                 catch (OperationCanceledException)
                 {
                     Logger?.LogDebug("SQL query was cancelled");
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -309,6 +317,7 @@ namespace LanriNia.Services.SQLServices
                     }
                     
                     Logger?.LogError(ex, "Error executing query: {sql}", sql);
+                    throw;
                 }
 
                 return dt;

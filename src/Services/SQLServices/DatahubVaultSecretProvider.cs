@@ -66,7 +66,9 @@ internal sealed class DatahubVaultSecretProvider : IDatahubVaultSecretProvider
 
             try
             {
-                var secretValue = _secretReader.Read(secretName);
+                // A secret with no value is a failed read, so cached credentials are kept.
+                var secretValue = _secretReader.Read(secretName)
+                    ?? throw new InvalidOperationException($"Vault secret {secretName} has no value.");
                 // The due time is taken after the read returns, so a slow read does not shorten
                 // the interval. With an interval of 5 minutes and a load at 10:00, the next
                 // refresh is due after 10:05.

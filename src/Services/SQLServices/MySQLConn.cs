@@ -58,6 +58,7 @@ public class MySQLConn(ILogger<MySQLConn> logger) : BaseSQLConn<MySqlConnection,
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Error executing query: {sql}", sql);
+                throw;
             }
 
             return dt;
@@ -98,6 +99,7 @@ public class MySQLConn(ILogger<MySQLConn> logger) : BaseSQLConn<MySqlConnection,
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Error executing query: {sql}", sql);
+                throw;
             }
             return dt;
         }, cancellationToken);

@@ -59,6 +59,7 @@ public class WebApiConn(ILogger<WebApiConn> logger) : BaseSQLConn<NpgsqlConnecti
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Error executing query: {sql}", sql);
+                throw;
             }
 
             return dt;
@@ -99,6 +100,7 @@ public class WebApiConn(ILogger<WebApiConn> logger) : BaseSQLConn<NpgsqlConnecti
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Error executing query: {sql}", sql);
+                throw;
             }
             return dt;
         }, cancellationToken);
