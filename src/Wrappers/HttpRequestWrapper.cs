@@ -19,6 +19,8 @@ public class HttpRequestWrapper
     private bool RateLimited { get; set; }
     private HttpRequestWrapperRateLimitType RateLimitType { get; set; }
     private bool RateLimitCurrentlyWaiting;
+    // Guards the check, wait and decrement of the remaining count across concurrent requests.
+    private readonly object RateLimitLock = new();
     
     /* For Rate Limit Type RemainingRequestsHeaderCheck */
     private string RateLimitRemainingRequestsHeaderName { get; set; }
@@ -218,7 +220,7 @@ public class HttpRequestWrapper
 
         // A separate client, so the base address and default headers of the main client are not
         // applied to the token endpoint.
-        var client = new RestClient();
+        using var client = new RestClient();
         var tokenRequest = new RestRequest(OAuthTokenUrl, Method.Post);
             
         tokenRequest.AddHeader("cache-control", "no-cache");
@@ -705,37 +707,43 @@ public class HttpRequestWrapper
             return;
         }
         
-        // Callers arriving while another caller holds the wait sleep for one full wait period and
-        // then go ahead without touching the counter.
+        // Callers arriving while another caller holds the wait sleep for one full wait period. Then
+        // the fixed quota's callers take their turn at the counter below, and the others go ahead.
         if (RateLimitCurrentlyWaiting)
         {
             // Wait times are in seconds; a value of 5 gives a 5000 ms delay.
             await Task.Delay(RateLimitWaitTime * 1000);
-            return;
+            if (RateLimitType != HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime)
+                return;
         }
 
-        // Zero means the quota is used up; the caller blocks here for the full wait before
-        // sending.
-        if (RateLimitRemainingRequests == 0)
+        // One caller at a time checks and takes from the count, so concurrent requests can't take
+        // the same slot.
+        lock (RateLimitLock)
         {
-            RateLimitCurrentlyWaiting = true;
-            Task.Delay(RateLimitWaitTime * 1000).GetAwaiter().GetResult();
-            RateLimitCurrentlyWaiting = false;
+            // Zero means the quota is used up; the caller blocks here for the full wait before
+            // sending.
+            if (RateLimitRemainingRequests == 0)
+            {
+                RateLimitCurrentlyWaiting = true;
+                Task.Delay(RateLimitWaitTime * 1000).GetAwaiter().GetResult();
+                RateLimitCurrentlyWaiting = false;
             
-            // Only the fixed quota refills itself after waiting; the header-based types get their
-            // next count from the following response.
-            if (RateLimitType == HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime)
-            {
-                RateLimitRemainingRequests = InitialRateLimitRemainingRequests;
+                // Only the fixed quota refills itself after waiting, less the slot this request takes;
+                // the header-based types get their next count from the following response.
+                if (RateLimitType == HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime)
+                {
+                    RateLimitRemainingRequests = Math.Max(InitialRateLimitRemainingRequests - 1, 0);
+                }
             }
-        }
-        else
-        {
-            // Header-based types leave the count alone here; it is replaced after each response
-            // instead.
-            if (RateLimitType == HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime)
+            else
             {
-                RateLimitRemainingRequests--;
+                // Header-based types leave the count alone here; it is replaced after each response
+                // instead.
+                if (RateLimitType == HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime)
+                {
+                    RateLimitRemainingRequests--;
+                }
             }
         }
     }
@@ -758,10 +766,9 @@ public class HttpRequestWrapper
             case HttpRequestWrapperRateLimitType.PredeterminedRemainingRequestsAndWaitTime:
                 return Task.CompletedTask;
             case HttpRequestWrapperRateLimitType.RemainingRequestsHeaderCheck:
-                // Header names match without regard to case. A value that is not an integer sets
-                // the count to 0, so the next request waits first. A response without the header
-                // makes First throw.
-                if (int.TryParse(response.Headers?.First(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower()).Value, out var remainingRequests))
+                // Header names match without regard to case. A value that is not an integer, or a
+                // response without the header, sets the count to 0, so the next request waits first.
+                if (int.TryParse(response.Headers?.FirstOrDefault(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower())?.Value, out var remainingRequests))
                 {
                     RateLimitRemainingRequests = remainingRequests;
                 }
@@ -771,7 +778,7 @@ public class HttpRequestWrapper
                 }
                 break;
             case HttpRequestWrapperRateLimitType.RemainingRequestsHeaderCheckAndWaitTimeHeaderCheck:
-                if (int.TryParse(response.Headers?.First(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower()).Value, out var headerRemainingRequests))
+                if (int.TryParse(response.Headers?.FirstOrDefault(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower())?.Value, out var headerRemainingRequests))
                 {
                     RateLimitRemainingRequests = headerRemainingRequests;
                 }
@@ -782,7 +789,7 @@ public class HttpRequestWrapper
 
                 // An unreadable wait time header sets the wait to 0, so the next request waits no
                 // time even when the count is 0.
-                if (int.TryParse(response.Headers?.First(x => x.Name.ToLower() == RateLimitWaitTimeHeaderName.ToLower()).Value, out var waitTime))
+                if (int.TryParse(response.Headers?.FirstOrDefault(x => x.Name.ToLower() == RateLimitWaitTimeHeaderName.ToLower())?.Value, out var waitTime))
                 {
                     RateLimitWaitTime = waitTime;
                 }
@@ -792,7 +799,7 @@ public class HttpRequestWrapper
                 }
                 break;
             case HttpRequestWrapperRateLimitType.RemainingRequestsHeaderCheckAndExternalWaitHandler:
-                if (int.TryParse(response.Headers?.First(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower()).Value, out var handlerRemainingRequests))
+                if (int.TryParse(response.Headers?.FirstOrDefault(x => x.Name.ToLower() == RateLimitRemainingRequestsHeaderName.ToLower())?.Value, out var handlerRemainingRequests))
                 {
                     RateLimitRemainingRequests = handlerRemainingRequests;
                 }

@@ -150,7 +150,9 @@ public class HttpRequestWrapperTests
         var http = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting(2, 1);
         Assert.InRange(await Milliseconds(async () => { await http.Get("a"); await http.Get("b"); }), 0, 899);
         Assert.InRange(await Milliseconds(() => http.Get("c")), 950, 5000);
-        Assert.InRange(await Milliseconds(async () => { await http.Get("d"); await http.Get("e"); }), 0, 899);
+        // The request that waited takes one of the refilled slots.
+        Assert.InRange(await Milliseconds(() => http.Get("d")), 0, 899);
+        Assert.InRange(await Milliseconds(() => http.Get("e")), 950, 5000);
         Assert.Throws<Exception>(() => http.AddRateLimiting("X-Remaining", 1));
     }
 
@@ -158,7 +160,7 @@ public class HttpRequestWrapperTests
     public async Task HeaderRateLimitsWaitAsTheResponsesSay()
     {
         var remaining = "0";
-        using var server = new LoopbackServer(_ => Ok(headers: new() { ["X-Remaining"] = remaining, ["X-Wait"] = "1" }));
+        using var server = new LoopbackServer(call => call.Path == "/bare" ? Ok() : Ok(headers: new() { ["X-Remaining"] = remaining, ["X-Wait"] = "1" }));
 
         var byCount = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting("x-remaining", 1);
         var byHeaders = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting("X-Remaining", 0, "X-Wait");
@@ -173,12 +175,20 @@ public class HttpRequestWrapperTests
             remaining = "0";
         }
         Assert.Equal(3, handled.Count);
+        // A response without the count header still reaches the caller.
+        Assert.NotNull(await byCount.Get("bare"));
     }
 
     [Fact]
     public async Task ExecuteRequestsShareTheFixedQuota()
     {
-        using var server = new LoopbackServer(call => call.Path == "/fail" ? new(404, "{\"Name\":\"missing\"}") : Ok());
+        var clock = Stopwatch.StartNew();
+        var arrivals = new ConcurrentQueue<long>();
+        using var server = new LoopbackServer(call =>
+        {
+            arrivals.Enqueue(clock.ElapsedMilliseconds);
+            return call.Path == "/fail" ? new(404, "{\"Name\":\"missing\"}") : Ok();
+        });
         var http = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting(2, 1);
 
         Assert.Equal(HttpStatusCode.NotFound, (await http.ExecuteRequest(new RestRequest("fail"))).StatusCode);
@@ -186,14 +196,14 @@ public class HttpRequestWrapperTests
 
         var statuses = new ConcurrentBag<HttpStatusCode>();
         var names = new ConcurrentBag<string>();
-        var elapsed = await Milliseconds(async () =>
-        {
-            await http.ExecuteRequests(new List<RestRequest> { new("a"), new("b") }, response => { statuses.Add(response.StatusCode); return Task.CompletedTask; });
-            await http.ExecuteRequests<Item>(new List<RestRequest> { new("c"), new("d") }, item => { names.Add(item.Name); return Task.CompletedTask; });
-        });
-        Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.OK }, statuses);
+        await http.ExecuteRequests(new List<RestRequest> { new("a"), new("b"), new("c"), new("d") }, response => { statuses.Add(response.StatusCode); return Task.CompletedTask; });
+        await http.ExecuteRequests<Item>(new List<RestRequest> { new("e"), new("f") }, item => { names.Add(item.Name); return Task.CompletedTask; });
+        Assert.Equal(Enumerable.Repeat(HttpStatusCode.OK, 4), statuses);
         Assert.Equal(new[] { "n", "n" }, names);
-        Assert.True(elapsed >= 950);
+        // However many run at once, no more than the quota of 2 reach the server within one wait.
+        var times = arrivals.Order().ToList();
+        Assert.Equal(8, times.Count);
+        Assert.All(Enumerable.Range(0, times.Count - 2), i => Assert.True(times[i + 2] - times[i] >= 900, $"{times[i]} .. {times[i + 2]}"));
 
         await Assert.ThrowsAsync<Exception>(() => new HttpRequestWrapper(server.BaseUrl).ExecuteRequests(new List<RestRequest>(), _ => Task.CompletedTask));
         var headerLimited = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting("X-Remaining", 1);
