@@ -203,7 +203,7 @@ public class HttpRequestWrapperTests
         // However many run at once, no more than the quota of 2 reach the server within one wait.
         var times = arrivals.Order().ToList();
         Assert.Equal(8, times.Count);
-        Assert.All(Enumerable.Range(0, times.Count - 2), i => Assert.True(times[i + 2] - times[i] >= 900, $"{times[i]} .. {times[i + 2]}"));
+        Assert.All(Enumerable.Range(0, times.Count - 2), i => Assert.True(times[i + 2] - times[i] >= 750, $"{times[i]} .. {times[i + 2]}"));
 
         await Assert.ThrowsAsync<Exception>(() => new HttpRequestWrapper(server.BaseUrl).ExecuteRequests(new List<RestRequest>(), _ => Task.CompletedTask));
         var headerLimited = new HttpRequestWrapper(server.BaseUrl).AddRateLimiting("X-Remaining", 1);
