@@ -19,7 +19,6 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
     private bool _disposed;
     private string _exchange;
     private string _queueName;
-    private int _deliveryLimit;
     private string _deadletterExchange;
     private static readonly ActivitySource ActivitySource = new ActivitySource(typeof(EventConsumer).FullName!);
     private static readonly TextMapPropagator Propagator = Propagators.DefaultTextMapPropagator;
@@ -63,8 +62,8 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
         await TryOpenChannel(exchange, routingKeyPattern, queueName, deliveryLimit, deadletterExchange);
         // Only whether the telemetry connection string is present is logged, never its value.
         var connectionString = _configuration["APPLICATIONINSIGHTS_CONNECTION_STRING"] != null ? "Set" : "Not set";
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Starting consumer for exchange '{Exchange}' with routing key pattern '{RoutingKeyPattern}' on queue '{QueueName}'", exchange, routingKeyPattern, queueName);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Consumer configuration: {Configuration}", connectionString);
+        _logger.LogInformation("Starting consumer for exchange '{Exchange}' with routing key pattern '{RoutingKeyPattern}' on queue '{QueueName}'", exchange, routingKeyPattern, queueName);
+        _logger.LogInformation("Consumer configuration: {Configuration}", connectionString);
 
         _consumer = new AsyncEventingBasicConsumer(_channel);
         _consumer.ReceivedAsync += async (sender, ea) =>
@@ -92,7 +91,7 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
             {
                 var convertedHeaders = ConvertHeaders(ea.BasicProperties?.Headers);
                 var success = await handler(ea.Body, convertedHeaders, ea.RoutingKey);
-                LoggerExtensions.LogInformation(_logger, "Event processed: {EventProcessed}", success);
+                _logger.LogInformation("Event processed: {EventProcessed}", success);
                 activity?.SetTag("messaging.handler.success", success);
 
                 if (success)
@@ -110,7 +109,7 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
             }
             catch (Exception ex)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, ex, "Error processing event");
+                _logger.LogError(ex, "Error processing event");
                 activity?.SetStatus(ActivityStatusCode.Error, ex.Message);
                 activity?.SetTag("exception.type", ex.GetType().FullName);
                 activity?.SetTag("exception.message", ex.Message);
@@ -163,8 +162,7 @@ public class EventConsumer : IEventConsumer, IAsyncDisposable
 
         foreach (var kvp in headers)
         {
-            var value = kvp.Value;
-            result[kvp.Key] = value;
+            result[kvp.Key] = kvp.Value;
         }
 
         return result;

@@ -89,7 +89,7 @@ public class EventPublisher : IEventPublisher, IAsyncDisposable
         var propagationContext = activity != null ? new PropagationContext(activity.Context, Baggage.Current) : new PropagationContext(Activity.Current?.Context ?? default, Baggage.Current);
         // The propagator writes trace keys such as traceparent into the message headers so
         // consumers can continue the producer span.
-        Propagator.Inject(propagationContext, props.Headers as IDictionary<string, object?>, (headers, key, value) => InjectTraceContextIntoHeaders(headers!, key, value));
+        Propagator.Inject(propagationContext, props.Headers, (headers, key, value) => InjectTraceContextIntoHeaders(headers!, key, value));
 
         // With mandatory set, a message the exchange cannot route to any queue is returned by the
         // broker instead of being silently dropped.

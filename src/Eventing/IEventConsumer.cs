@@ -1,5 +1,3 @@
-using System;
-
 namespace LanriNia.Eventing;
 
 using System;
