@@ -16,7 +16,7 @@ namespace LanriNia.Services.SQLServices
     /// </summary>
     public class ASConn : BaseSQLConn<SqlConnection, SqlParameter, SqlCommand>
     {
-        public ASConn(Microsoft.Extensions.Logging.ILogger<ASConn> logger) : base(logger)
+        public ASConn(ILogger<ASConn> logger) : base(logger)
         {
         }
 
@@ -40,7 +40,7 @@ namespace LanriNia.Services.SQLServices
         public override DataTable GetDataTable(string sql, List<SqlParameter>? parameters = null)
         {
             return ExecuteCommand(sql, parameters, cmd => {
-                DataTable dataTable = new DataTable();  // Local variable inside lambda
+                DataTable dataTable = new DataTable();
                 try
                 {
                     // KeyInfo asks the server for key and column metadata so the loaded DataTable
@@ -50,7 +50,7 @@ namespace LanriNia.Services.SQLServices
                     // any rows.
                     if (cmd.Connection?.State != ConnectionState.Open)
                     {
-                        return dataTable;  // Return the local variable
+                        return dataTable;
                     }
                     dataTable.Load(reader);
                 }
@@ -61,7 +61,7 @@ namespace LanriNia.Services.SQLServices
                     Logger.LogError(ex, "Error executing query: {sql}", sql);
                     throw;
                 }
-                return dataTable;  // Return the local variable
+                return dataTable;
             });
         }
 
@@ -69,7 +69,7 @@ namespace LanriNia.Services.SQLServices
         public override Task<DataTable> GetDataTableAsync(string sql, List<SqlParameter>? parameters = null, CancellationToken? cancellationToken = null)
         {
             return ExecuteCommandAsync(sql, parameters, async cmd => {
-                DataTable dataTable = new DataTable();  // Local variable inside lambda
+                DataTable dataTable = new DataTable();
                 try
                 {
                     // The two branches differ only in whether the caller's token is passed to
@@ -79,7 +79,7 @@ namespace LanriNia.Services.SQLServices
                         using var reader = await cmd.ExecuteReaderAsync(CommandBehavior.KeyInfo);
                         if (cmd.Connection?.State != ConnectionState.Open)
                         {
-                            return dataTable;  // Return the local variable
+                            return dataTable;
                         }
                         dataTable.Load(reader);
                     }
@@ -88,7 +88,7 @@ namespace LanriNia.Services.SQLServices
                         using var reader = await cmd.ExecuteReaderAsync(CommandBehavior.KeyInfo, cancellationToken.Value);
                         if (cmd.Connection?.State != ConnectionState.Open)
                         {
-                            return dataTable;  // Return the local variable
+                            return dataTable;
                         }
                         // Load reads synchronously even in this async path, so cancellation is
                         // checked only while the reader is being opened.
@@ -100,7 +100,7 @@ namespace LanriNia.Services.SQLServices
                     Logger.LogError(ex, "Error executing query: {sql}", sql);
                     throw;
                 }
-                return dataTable;  // Return the local variable
+                return dataTable;
             }, cancellationToken);
         }
 

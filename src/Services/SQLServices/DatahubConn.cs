@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Threading;
 using System.Threading.Tasks;
-using LanriNia.Services.SQLServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using VaultConnector;
@@ -202,7 +201,6 @@ namespace LanriNia.Services.SQLServices
             dataTable.Load(reader);
             
             return dataTable;
-            // Resources automatically disposed here due to 'using' statements
         }
         
         /// <summary>

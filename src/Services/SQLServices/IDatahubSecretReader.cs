@@ -1,8 +1,9 @@
 namespace LanriNia.Services.SQLServices;
 
 /// <summary>
-/// Internal seam for reading a Vault secret by name. The production implementation is the
-/// thin <c>secret =&gt; DatahubVault.ReadSecret(secret)</c> delegate; tests inject a fake.
+/// Internal seam for reading a Vault secret by name. The production implementation,
+/// <see cref="DatahubVaultSecretReader"/>, reads it through <c>SecretsConnector.GetSecretValue</c>;
+/// tests inject a fake.
 /// </summary>
 internal interface IDatahubSecretReader
 {

@@ -4,8 +4,8 @@ using System.Collections.Concurrent;
 namespace LanriNia.Services.SQLServices;
 
 /// <summary>
-/// Internal seam over the shared <see cref="VaultConnector.IVaultConnector"/> singleton.
-/// Abstracted so tests can replace the real Vault HTTP client with a fake.
+/// Internal seam over <see cref="IDatahubSecretReader"/> that caches the secret it reads.
+/// Abstracted so tests can replace it with a fake.
 /// </summary>
 internal interface IDatahubVaultSecretProvider
 {

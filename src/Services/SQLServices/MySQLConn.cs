@@ -38,7 +38,6 @@ public class MySQLConn(ILogger<MySQLConn> logger) : BaseSQLConn<MySqlConnection,
     }
     public override DataTable GetDataTable(string sql, List<MySqlParameter>? parameters = null)
     {
-        var result = new DataTable();
         return ExecuteCommand(sql, parameters, cmd =>
         {
             DataTable dt = new DataTable();

@@ -39,7 +39,6 @@ public class WebApiConn(ILogger<WebApiConn> logger) : BaseSQLConn<NpgsqlConnecti
     }
     public override DataTable GetDataTable(string sql, List<NpgsqlParameter>? parameters = null)
     {
-        var result = new DataTable();
         return ExecuteCommand(sql, parameters, cmd =>
         {
             DataTable dt = new DataTable();
