@@ -48,8 +48,8 @@ public static class LasernetHelper
             string backupOutputPath = GetBackupOutputPath(document, inputFolder, testprint);
             backupOutputPath = backupOutputPath + "\\" + fileName + ".xml";
             
-            SeralizeDocument(document, outputFilePath);
-            SeralizeDocument(document, backupOutputPath);
+            SerializeDocument(document, outputFilePath);
+            SerializeDocument(document, backupOutputPath);
             
             LogToDatabase(document, identifier, fileName, testprint);
             
@@ -136,7 +136,7 @@ public static class LasernetHelper
         return basePath;
     }
 
-    private static void SeralizeDocument(LasernetDocument document, string path)
+    private static void SerializeDocument(LasernetDocument document, string path)
     {
         XmlWriterSettings settings = new XmlWriterSettings()
         {
@@ -147,27 +147,23 @@ public static class LasernetHelper
             Indent = true
         };
         
-        using (MemoryStream memStream = new MemoryStream())
-        {
-            // Header and Body are typed more generally than their runtime classes. Passing the
-            // runtime types as extra types lets XmlSerializer write the derived members. Header is
-            // read without a null check, so a null Header throws here.
-            List<Type> types = new List<Type>();
-            
-            types.Add(document.Header.GetType());
+        // Header and Body are typed more generally than their runtime classes. Passing the
+        // runtime types as extra types lets XmlSerializer write the derived members. Header is
+        // read without a null check, so a null Header throws here.
+        List<Type> types = new List<Type>();
         
-            if (document.Body != null)
-                types.Add(document.Body.GetType());
-            
-            // XmlWriter.Create replaces any file already at this path. The memory stream above is
-            // never written to.
-            using (XmlWriter writer = XmlWriter.Create(path, settings))
-            {
-                XmlSerializer serializer = Serializers.GetOrAdd(string.Join(";", types.Select(type => type.AssemblyQualifiedName)), _ => new XmlSerializer(typeof(LasernetDocument), types.ToArray()));
-            
-                serializer.Serialize(writer, document);
-            }   
-        }        
+        types.Add(document.Header.GetType());
+    
+        if (document.Body != null)
+            types.Add(document.Body.GetType());
+        
+        // XmlWriter.Create replaces any file already at this path.
+        using (XmlWriter writer = XmlWriter.Create(path, settings))
+        {
+            XmlSerializer serializer = Serializers.GetOrAdd(string.Join(";", types.Select(type => type.AssemblyQualifiedName)), _ => new XmlSerializer(typeof(LasernetDocument), types.ToArray()));
+        
+            serializer.Serialize(writer, document);
+        }   
     }
 
     /// <summary>
@@ -358,7 +354,7 @@ public static class LasernetHelper
         {
             sectionToMap = new LasernetTranslatedSection();
             
-            sectionToMap.SectionName = sectionIdentifiers[0];;
+            sectionToMap.SectionName = sectionIdentifiers[0];
             
             translatedSection.NestedSections.Add(sectionToMap);
         }

@@ -9,9 +9,7 @@ namespace LanriNia.Helpers
         [Obsolete("This method is obsolete. Use GetPrinters() which returns a list of Printer objects instead.")]
         public static System.Data.DataTable GetBelreNix(string filterBy = "", string value = "")
         {
-            System.Data.DataTable dtPrinters = new();
-
-            ConnectionManager cm = new();
+            System.Data.DataTable dtPrinters;
 
             string sqlStatement = "";
 
