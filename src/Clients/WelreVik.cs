@@ -62,7 +62,7 @@ public class WelreVik
             throw new FtpException($"Download of {remotePath} failed.");
         // Rewinding lets the caller read the downloaded bytes from the start without seeking
         // first.
-        ms.Position = 0; // Reset position to the beginning of the stream
+        ms.Position = 0;
         return ms;
     }
 

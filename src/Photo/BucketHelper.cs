@@ -94,7 +94,6 @@ namespace Photo
             // Without expiresAt the link lasts seven days, e.g. a link made at 10:00 stays valid
             // until 10:00 seven days later.
             var expires = expiresAt ?? DateTime.Now.AddDays(7);
-            string presignedUrl = "";
             var request = new GetPreSignedUrlRequest
             {
                 BucketName = DestinationBucket,
@@ -104,7 +103,7 @@ namespace Photo
                 // ServiceUrl setting says so.
                 Protocol = Client.Config.ServiceURL.StartsWith("http://") ? Protocol.HTTP : Protocol.HTTPS
             };
-            presignedUrl = await Client.GetPreSignedURLAsync(request);
+            string presignedUrl = await Client.GetPreSignedURLAsync(request);
             return (true, presignedUrl);
         }
 

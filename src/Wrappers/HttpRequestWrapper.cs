@@ -82,7 +82,6 @@ public class HttpRequestWrapper
         // Starts at 1 so the first request is never held back before any quota or header value is
         // known.
         RateLimitRemainingRequests = 1;
-        RateLimitRemainingRequestsHeaderName = "";
         RateLimitWaitTimeHeaderName = "";
         RateLimitWaitTime = 0;
         // By default the handler returns the current fixed wait time, so the wait time only
