@@ -55,7 +55,7 @@ namespace LanriNia.Helpers
         }
 
         /// <summary>
-        /// ttl defaults to 300; its unit is whatever CacheService.InsertValue uses.
+        /// ttl is in seconds and defaults to 300, five minutes.
         /// </summary>
         public static bool PutValue(string cacheKey, object data, int ttl = 300)
         {

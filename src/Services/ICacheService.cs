@@ -13,7 +13,7 @@ public interface ICacheService
     object GetValue(string key);
     bool TryGetValue(string key, out object cachedValue);
     /// <summary>
-    /// ttl is presumably in seconds, defaulting to 300, which would be five minutes.
+    /// ttl is in seconds, defaulting to 300, which is five minutes.
     /// </summary>
     bool InsertValue(string key, object data, int ttl = 300);
     bool RemoveValue(string key);

@@ -7,7 +7,7 @@ public class SCFO
     public string?     CountryCode      { get; set; }
     public string?     PostalCode       { get; set; }
     /// <summary>
-    /// Numeric form of PostalCode, probably for range comparisons; null when not set.
+    /// Numeric form of PostalCode; null when not set.
     /// </summary>
     public decimal?    PostalCodeAsNumber { get; set; }
 }

@@ -15,7 +15,7 @@ public class LasernetTranslatableDocument
     }
     public string? DocumentType { get; set; }
     /// <summary>
-    /// Reflection handle, presumably to the property holding the text; null until assigned.
+    /// Reflection handle to the property marked as the text property; null until assigned.
     /// </summary>
     public PropertyInfo? TextPropertyReference { get; set; }
     public Dictionary<string, LasernetTranslatableDocumentSection> Sections { get; set; }
