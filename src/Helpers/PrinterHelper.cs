@@ -9,8 +9,6 @@ namespace LanriNia.Helpers
         [Obsolete("This method is obsolete. Use GetPrinters() which returns a list of Printer objects instead.")]
         public static System.Data.DataTable GetBelreNix(string filterBy = "", string value = "")
         {
-            System.Data.DataTable dtPrinters;
-
             string sqlStatement = "";
 
             List<System.Data.SqlClient.SqlParameter> parameters = null;
@@ -33,7 +31,7 @@ namespace LanriNia.Helpers
                 sqlStatement = "SELECT * FROM[DatahubConfig].[Config].[BelreNix]";
             }
 
-            dtPrinters = SqlHelper.GetDataTableMsSql(sqlStatement, ConnectionManager.GetDatahubConnection(), parameters);
+            System.Data.DataTable dtPrinters = SqlHelper.GetDataTableMsSql(sqlStatement, ConnectionManager.GetDatahubConnection(), parameters);
 
             return dtPrinters;
         }
